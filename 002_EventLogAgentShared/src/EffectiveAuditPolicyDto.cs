@@ -20,7 +20,7 @@ namespace EventLogAgent.Shared
     {
         public Guid RuleSetId { get; set; }
         public string Name { get; set; } = string.Empty;
-        public List<EffectiveConditionDto> Conditions { get; set; } = new();
+        public List<Policies.AuditCondition> Conditions { get; set; } = new();
     }
 
 }
