@@ -20,7 +20,7 @@ public class ClientController : ControllerBase
     }
 
     [HttpPost("register")]
-    public async Task<IActionResult> Register([FromBody] ClientRegistrationRequest request)
+    public async Task<IActionResult> Register([FromBody] ApiRegisterRequest request)
     {
         if (string.IsNullOrWhiteSpace(request.MachineName))
             return BadRequest("MachineName required");

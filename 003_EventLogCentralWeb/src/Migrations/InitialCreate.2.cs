@@ -1,5 +1,7 @@
 #nullable disable
 
+using EventLogCentral.Web.Data;
+using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
 
 #nullable disable
@@ -7,6 +9,8 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace EventLogCentral.Web.Migrations
 {
     /// <inheritdoc />
+    [DbContext(typeof(AppDbContext))]
+    [Migration("20260801000000_InitialCreate")]
     public partial class InitialCreate : Migration
     {
     }

@@ -1,0 +1,34 @@
+using System.Net.Http.Json;
+using System.Text.Json;
+using EventLogCentral.Web.Data;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace EventLog.Tests;
+
+/// <summary>The web server on a temporary content root and SQLite file.</summary>
+public sealed class WebApp : WebApplicationFactory<Program>
+{
+    /// <summary>Set before the first client to start on another app's root.</summary>
+    public string Root { get; init; } = Directory.CreateTempSubdirectory("elc").FullName;
+
+    protected override void ConfigureWebHost(IWebHostBuilder builder)
+    {
+        builder.UseContentRoot(Root);
+        builder.UseSetting("ConnectionStrings:DefaultConnection", "Data Source=data/test.db");
+    }
+
+    public T Db<T>(Func<AppDbContext, T> query)
+    {
+        using var scope = Services.CreateScope();
+        return query(scope.ServiceProvider.GetRequiredService<AppDbContext>());
+    }
+
+    public async Task<(int Status, JsonElement Body)> PostJson(string path, object body, HttpClient client = null)
+    {
+        var response = await (client ?? CreateClient()).PostAsJsonAsync(path, body);
+        var text = await response.Content.ReadAsStringAsync();
+        return ((int)response.StatusCode, text.StartsWith('{') ? JsonDocument.Parse(text).RootElement : default);
+    }
+}
