@@ -1,5 +1,7 @@
+using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using EventLogCentral.Web.Data;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
@@ -30,5 +32,28 @@ public sealed class WebApp : WebApplicationFactory<Program>
         var response = await (client ?? CreateClient()).PostAsJsonAsync(path, body);
         var text = await response.Content.ReadAsStringAsync();
         return ((int)response.StatusCode, text.StartsWith('{') ? JsonDocument.Parse(text).RootElement : default);
+    }
+
+    /// <summary>A browser-like client, registered and signed in as a new user.</summary>
+    public async Task<HttpClient> SignedInClient()
+    {
+        var client = CreateClient();
+        await Submit(client, "/Identity/Account/Register", new()
+        {
+            ["Input.Email"] = $"{Guid.NewGuid():N}@test.local",
+            ["Input.Password"] = "Passw0rd!",
+            ["Input.ConfirmPassword"] = "Passw0rd!"
+        });
+        return client;
+    }
+
+    /// <summary>Posts a form with the antiforgery token of the page it is on; returns the page shown after.</summary>
+    public static async Task<string> Submit(HttpClient client, string url, Dictionary<string, string> form, string page = null)
+    {
+        var html = await client.GetStringAsync(page ?? url);
+        form["__RequestVerificationToken"] = Regex.Match(html, "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value;
+        var response = await client.PostAsync(url, new FormUrlEncodedContent(form));
+        response.EnsureSuccessStatusCode();
+        return WebUtility.HtmlDecode(await response.Content.ReadAsStringAsync());
     }
 }

@@ -150,6 +150,8 @@ public class IndexModel : PageModel
     {
         var group = await _db.Groups
             .Include(g => g.Clients)
+            .Include(g => g.EventLogs)
+            .Include(g => g.AuditPolicies).ThenInclude(p => p.RuleSets).ThenInclude(r => r.Conditions)
             .FirstOrDefaultAsync(g => g.Id == groupId);
 
         if (group == null)

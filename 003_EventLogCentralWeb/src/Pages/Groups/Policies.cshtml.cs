@@ -136,7 +136,9 @@ public class PoliciesModel : PageModel
             // Ensure GroupId is set from the hidden field
             GroupId = groupId;
             
-            var policy = await _db.GroupAuditPolicies.FindAsync(policyId);
+            var policy = await _db.GroupAuditPolicies
+                .Include(p => p.RuleSets).ThenInclude(r => r.Conditions)
+                .FirstOrDefaultAsync(p => p.Id == policyId);
             if (policy == null)
             {
                 StatusMessage = "Policy not found.";

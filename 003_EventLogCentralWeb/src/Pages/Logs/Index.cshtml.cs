@@ -73,7 +73,7 @@ public class IndexModel : PageModel
 
     public IActionResult OnPostDelete(int id)
     {
-        var log = _db.WindowsEventLogs.Find(id);
+        var log = _db.WindowsEventLogs.Include(l => l.Fields).FirstOrDefault(l => l.Id == id);
         if (log != null)
         {
             _db.WindowsEventLogs.Remove(log);

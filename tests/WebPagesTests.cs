@@ -1,0 +1,143 @@
+using EventLogCentral.Web.Models;
+using Microsoft.EntityFrameworkCore;
+using Xunit;
+using static EventLog.Tests.WebApp;
+
+namespace EventLog.Tests;
+
+public class WebPagesTests : IClassFixture<WebApp>
+{
+    private readonly WebApp _app;
+
+    public WebPagesTests(WebApp app) => _app = app;
+
+    private Guid GroupId(string name) => _app.Db(db => db.Groups.Single(g => g.Name == name).Id);
+
+    private string Payload(Guid groupId, string component) =>
+        _app.Db(db => db.GroupConfigPayloads.Single(p => p.GroupId == groupId && p.Component == component).JsonPayload);
+
+    [Fact]
+    public async Task PublicPagesOpenAndSignedOutUsersAreSentToTheLogin()
+    {
+        var client = _app.CreateClient();
+        foreach (var page in new[] { "/", "/Privacy", "/Error" })
+            Assert.Contains("Windows event logs</a>", await client.GetStringAsync(page));
+
+        foreach (var page in new[] { "/Groups", "/Logs", $"/Groups/Policies?GroupId={GroupId("Default")}" })
+        {
+            var response = await client.GetAsync(page);
+            Assert.Equal("/Identity/Account/Login", response.RequestMessage!.RequestUri!.AbsolutePath);
+            Assert.Contains("Audit logs</a>", await response.Content.ReadAsStringAsync());
+        }
+
+        var signedIn = await _app.SignedInClient();
+        Assert.Contains("Signed in as", await signedIn.GetStringAsync("/Groups"));
+    }
+
+    [Fact]
+    public async Task GroupsCreateRenameRetargetAndDelete()
+    {
+        var client = await _app.SignedInClient();
+        Assert.Contains("Group name is required.", await Submit(client, "/Groups?handler=Create", new() { ["name"] = " " }, "/Groups"));
+        Assert.Contains("Group 'Pages A' created", await Submit(client, "/Groups?handler=Create", new() { ["name"] = "Pages A", ["description"] = "d" }, "/Groups"));
+        var id = GroupId("Pages A");
+        Assert.Contains("Group 'Pages B' updated", await Submit(client, "/Groups?handler=Update", new() { ["groupId"] = $"{id}", ["name"] = "Pages B" }, "/Groups"));
+        Assert.Contains("Group 'Pages B' set to use default sender.", await Submit(client, "/Groups?handler=UpdateSender", new() { ["groupId"] = $"{id}", ["senderId"] = "" }, "/Groups"));
+
+        await _app.PostJson("/api/client/register", new { MachineName = "PAGES-PC", IP = "1", GroupName = "Pages B", Version = "1" });
+        var page = await Submit(client, "/Groups?handler=Delete", new() { ["groupId"] = $"{id}" }, "/Groups");
+        Assert.Contains("Cannot delete group 'Pages B' because it has 1 assigned client(s).", page);
+        Assert.Contains("PAGES-PC", page);
+
+        var seeded = GroupId("Domain Controllers");
+        Assert.Contains("Group 'Domain Controllers' deleted", await Submit(client, "/Groups?handler=Delete", new() { ["groupId"] = $"{seeded}" }, "/Groups"));
+        Assert.Equal(0, _app.Db(db => db.GroupAuditPolicies.Count(p => p.GroupId == seeded) + db.GroupEventLogConfigs.Count(c => c.GroupId == seeded)));
+    }
+
+    [Fact]
+    public async Task GroupEventLogsAddSaveAndDelete()
+    {
+        var client = await _app.SignedInClient();
+        var id = GroupId("Member Servers");
+        var url = $"/Groups/EventLogs?groupId={id}";
+        Assert.Contains("<option value=\"System\">", await client.GetStringAsync(url));
+
+        await Submit(client, $"/Groups/EventLogs?handler=AddLog&groupId={id}", new() { ["NewLogName"] = "" }, url);
+        Assert.Contains("System</td>", await Submit(client, $"/Groups/EventLogs?handler=AddLog&groupId={id}", new() { ["NewLogName"] = "System" }, url));
+        Assert.Equal(2, _app.Db(db => db.GroupEventLogConfigs.Count(c => c.GroupId == id)));
+
+        var logId = _app.Db(db => db.GroupEventLogConfigs.Single(c => c.GroupId == id && c.LogName == "System").Id);
+        await Submit(client, $"/Groups/EventLogs?handler=Save&id={logId}", new()
+        {
+            ["Enabled"] = "on", ["IncludeEventIds"] = "7045,7036", ["ExcludeEventIds"] = "", ["ExcludeDescriptions"] = "noise"
+        }, url);
+        Assert.Contains("{\"Name\":\"System\",\"Enable\":true,\"ExcludeEventIds\":[],\"IncludeEventIds\":[7045,7036],\"ExcludeDescriptions\":[\"noise\"]}", Payload(id, "eventLogs"));
+
+        Assert.DoesNotContain("System</td>", await Submit(client, $"/Groups/EventLogs?handler=Delete&id={logId}", new(), url));
+        Assert.DoesNotContain("\"System\"", Payload(id, "eventLogs"));
+    }
+
+    [Fact]
+    public async Task GroupPoliciesCreateAndDelete()
+    {
+        var client = await _app.SignedInClient();
+        var id = GroupId("File Servers");
+        var url = $"/Groups/Policies?GroupId={id}";
+        Assert.Contains("Policy 'Security Include Policy' created", await Submit(client, $"/Groups/Policies?handler=Create&GroupId={id}", new()
+        {
+            ["LogSource"] = "Security", ["RuleType"] = "Include", ["Enabled"] = "true"
+        }, url));
+        Assert.Contains("\"name\":\"Security Include Policy\"", Payload(id, "auditPolicies"));
+
+        var seeded = _app.Db(db => db.GroupAuditPolicies.Single(p => p.GroupId == id && p.Name == "Exclude Logon Noise Events").Id);
+        var form = new Dictionary<string, string> { ["policyId"] = $"{seeded}", ["groupId"] = $"{GroupId("Default")}" };
+        Assert.Contains("Policy does not belong to this group.", await Submit(client, "/Groups/Policies?handler=Delete", form, url));
+        form["groupId"] = $"{id}";
+        Assert.Contains("Policy 'Exclude Logon Noise Events' deleted", await Submit(client, "/Groups/Policies?handler=Delete", form, url));
+        Assert.DoesNotContain("Exclude Logon Noise Events", Payload(id, "auditPolicies"));
+    }
+
+    [Fact]
+    public async Task WindowsEventLogsAndTheirFields()
+    {
+        var client = await _app.SignedInClient();
+        Assert.Contains("Custom/Log</td>", await Submit(client, "/Logs?handler=Create", new() { ["NewLogName"] = "Custom/Log" }, "/Logs"));
+        var id = _app.Db(db => db.WindowsEventLogs.Single(l => l.LogName == "Custom/Log").Id);
+        await Submit(client, $"/Logs?handler=Toggle&id={id}", new(), "/Logs");
+        Assert.False(_app.Db(db => db.WindowsEventLogs.Single(l => l.Id == id).Enabled));
+
+        Assert.Contains("Windows event logs</h1>", await Submit(client, "/Logs?handler=AddField", new() { ["SelectedLogId"] = "0", ["NewFieldName"] = "Foo" }, "/Logs"));
+        await Submit(client, "/Logs?handler=AddField", new() { ["SelectedLogId"] = $"{id}", ["NewFieldName"] = "Foo", ["NewDataType"] = "string" }, "/Logs");
+        var field = _app.Db(db => db.EventLogFields.Single(f => f.WindowsEventLogId == id));
+        Assert.Equal("Foo", field.DisplayName);
+        await Submit(client, $"/Logs?handler=DeleteField&fieldId={field.Id}", new(), "/Logs");
+        Assert.Equal(0, _app.Db(db => db.EventLogFields.Count(f => f.WindowsEventLogId == id)));
+
+        var seeded = _app.Db(db => db.WindowsEventLogs.Single(l => l.LogName == "Application").Id);
+        Assert.DoesNotContain("Application</td>", await Submit(client, $"/Logs?handler=Delete&id={seeded}", new(), "/Logs"));
+        Assert.Equal(0, _app.Db(db => db.EventLogFields.Count(f => f.WindowsEventLogId == seeded)));
+    }
+
+    [Fact]
+    public async Task AuditLogsFilterByClientAndGroup()
+    {
+        await _app.PostJson("/api/client/register", new { MachineName = "AUDIT-PC", IP = "1", GroupName = "Application Servers", Version = "1" });
+        var (clientId, groupId) = _app.Db(db => db.Clients.Where(c => c.MachineName == "AUDIT-PC").Select(c => new Tuple<Guid, Guid>(c.Id, c.GroupId)).Single());
+        _app.Db(db =>
+        {
+            db.GroupAuditLogs.Add(new GroupAuditLog { ClientId = clientId, GroupId = groupId, Message = "entry-client" });
+            db.GroupAuditLogs.Add(new GroupAuditLog { GroupId = groupId, Message = "entry-group" });
+            db.GroupAuditLogs.Add(new GroupAuditLog { Message = "entry-other" });
+            return db.SaveChanges();
+        });
+        var client = _app.CreateClient();
+        var all = await client.GetStringAsync("/AuditLogs");
+        Assert.Contains("entry-other", all);
+        var byGroup = await client.GetStringAsync($"/AuditLogs?GroupId={groupId}");
+        Assert.Contains("entry-group", byGroup);
+        Assert.DoesNotContain("entry-other", byGroup);
+        var byClient = await client.GetStringAsync($"/AuditLogs?ClientId={clientId}");
+        Assert.Contains("entry-client", byClient);
+        Assert.DoesNotContain("entry-group", byClient);
+    }
+}
