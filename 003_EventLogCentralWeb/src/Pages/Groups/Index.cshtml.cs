@@ -13,7 +13,7 @@ namespace EventLogCentral.Web.Pages.Groups;
 /// back here, so results reach the user through StatusMessage in TempData.
 /// </summary>
 [Authorize]
-public class IndexModel : PageModel
+public partial class IndexModel : PageModel
 {
     private readonly AppDbContext _db;
     private readonly GroupConfigBuilder _configBuilder;
