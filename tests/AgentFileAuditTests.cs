@@ -130,6 +130,7 @@ public class AgentFileAuditTests : IDisposable
         _service.ProcessSecurityEvent(denied);
         _service.ProcessSecurityEvent(Entry(4663, null, "0x1"));
         _service.ProcessSecurityEvent(Entry(4663, Path.Combine(_root, "elsewhere.txt"), "0x1"));
+        _service.ProcessSecurityEvent(Entry(4663, Path.Combine(dir, "sub", "notrecursive.txt"), "0x1"));
         Assert.Equal(FileOperation.WriteDenied, Assert.Single(Await(1)).Operation);
     }
 

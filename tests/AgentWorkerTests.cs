@@ -5,6 +5,7 @@ using EventLogAgent.Service.Models;
 using EventLogAgent.Shared;
 using EventLogAgent.Shared.FileAudit;
 using EventLogCentral.Web.Models;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.Extensions.Options;
 using Xunit;
@@ -64,6 +65,10 @@ public class AgentWorkerTests
             Assert.Contains("moved to group 'Workstations'", await Submit(web, "/Groups?handler=MoveClient",
                 new() { ["clientId"] = $"{client.Id}", ["groupId"] = $"{workstations}" }, "/Groups"));
             await Until(() => app.Db(db => db.Clients.SingleOrDefault(c => c.LastPolicyUpdateUtc != client.LastPolicyUpdateUtc)));
+
+            // A server that no longer knows the agent answers 401, and the agent registers again.
+            app.Db(db => db.Clients.ExecuteDelete());
+            Assert.NotEqual(client.Id, (await Until(() => app.Db(db => db.Clients.SingleOrDefault()))).Id);
         }
         finally
         {
