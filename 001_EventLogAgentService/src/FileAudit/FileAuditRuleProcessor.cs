@@ -274,17 +274,7 @@ namespace EventLogAgent.Service.FileAudit
             var text = entry.EventData.GetValueOrDefault("AccessMask")?.Trim() ?? "";
             if (text.StartsWith("0x", StringComparison.OrdinalIgnoreCase))
                 text = text[2..];
-            var mask = long.TryParse(text, System.Globalization.NumberStyles.HexNumber, null, out var value) ? value : 0;
-
-            // The access list names the same rights as message codes.
-            var list = entry.EventData.GetValueOrDefault("AccessList") ?? "";
-            if (list.Contains("%%4416")) mask |= ReadData;
-            if (list.Contains("%%4417")) mask |= WriteData;
-            if (list.Contains("%%4418")) mask |= AppendData;
-            if (list.Contains("%%1537")) mask |= DeleteAccess;
-            if (list.Contains("%%1539")) mask |= WriteDac;
-            if (list.Contains("%%1540")) mask |= WriteOwner;
-            return mask;
+            return long.TryParse(text, System.Globalization.NumberStyles.HexNumber, null, out var value) ? value : 0;
         }
 
         private static void Enrich(FileAuditEvent ev, TELLENOREventLogEntry entry)

@@ -1,5 +1,6 @@
 using EventLogAgent.Shared;
 using EventLogAgent.Shared.Policies;
+using EventLogCentral.Web.Services;
 
 namespace EventLogCentral.Web.Models.EventLogCentral.Web.Models;
 
@@ -26,8 +27,7 @@ public static class ModelExtensions
         LogSource = p.LogSource,
         RuleType = p.RuleType,
         Enabled = p.Enabled,
-        EventIds = (p.EventIds ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries)
-            .Select(s => int.TryParse(s.Trim(), out var id) ? id : 0).Where(id => id > 0).ToList(),
+        EventIds = GroupConfigBuilder.ParseCsvInt(p.EventIds),
         RuleSets = p.RuleSets.Select(rs => new AuditRuleSet
         {
             Id = rs.Id,

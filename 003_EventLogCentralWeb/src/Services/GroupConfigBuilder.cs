@@ -268,7 +268,7 @@ namespace EventLogCentral.Web.Services
         /// Parses "4624, 4625,,x,-1" into [4624, 4625]: blanks are dropped, and unparsable, zero
         /// and negative entries become 0 and are filtered out.
         /// </summary>
-        private static List<int> ParseCsvInt(string? csv)
+        internal static List<int> ParseCsvInt(string? csv)
         {
             if (string.IsNullOrWhiteSpace(csv))
                 return new List<int>();
