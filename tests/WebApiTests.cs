@@ -95,6 +95,7 @@ public class AgentApiTests : IClassFixture<WebApp>
         var groupId = body.GetProperty("groupId").GetGuid();
 
         Assert.Equal(204, (await _app.PostJson("/api/client/config", new { ClientId = id, ApiKey = key, GroupId = groupId, Hashes = hashes })).Status);
+        Assert.Equal(1, _app.Db(db => db.GroupAuditLogs.Count(l => l.ClientId == id)));
 
         await Register("CFG-1", "Application Servers");
         (status, body) = await _app.PostJson("/api/client/config", new { ClientId = id, ApiKey = key, GroupId = groupId, Hashes = hashes });

@@ -49,9 +49,14 @@ public class WebPagesTests : IClassFixture<WebApp>
         Assert.Contains("Cannot delete group 'Pages B' because it has 1 assigned client(s).", page);
         Assert.Contains("PAGES-PC", page);
 
+        // A group its clients have left keeps their audit log entries until it is deleted.
+        var reg = (await _app.PostJson("/api/client/register", new { MachineName = "PAGES-DC", IP = "1", GroupName = "Domain Controllers", Version = "1" })).Body;
+        await _app.PostJson("/api/client/config", new { ClientId = reg.GetProperty("clientId").GetGuid(), ApiKey = reg.GetProperty("apiKey").GetString() });
+        await _app.PostJson("/api/client/register", new { MachineName = "PAGES-DC", IP = "1", GroupName = "Workstations", Version = "1" });
         var seeded = GroupId("Domain Controllers");
         Assert.Contains("Group 'Domain Controllers' deleted", await Submit(client, "/Groups?handler=Delete", new() { ["groupId"] = $"{seeded}" }, "/Groups"));
         Assert.Equal(0, _app.Db(db => db.GroupAuditPolicies.Count(p => p.GroupId == seeded) + db.GroupEventLogConfigs.Count(c => c.GroupId == seeded)));
+        Assert.Null(_app.Db(db => db.GroupAuditLogs.Single(l => l.Message.StartsWith("Sent to PAGES-DC")).GroupId));
     }
 
     [Fact]
@@ -121,23 +126,22 @@ public class WebPagesTests : IClassFixture<WebApp>
     [Fact]
     public async Task AuditLogsFilterByClientAndGroup()
     {
-        await _app.PostJson("/api/client/register", new { MachineName = "AUDIT-PC", IP = "1", GroupName = "Application Servers", Version = "1" });
-        var (clientId, groupId) = _app.Db(db => db.Clients.Where(c => c.MachineName == "AUDIT-PC").Select(c => new Tuple<Guid, Guid>(c.Id, c.GroupId)).Single());
-        _app.Db(db =>
+        foreach (var (machine, group) in new[] { ("AUDIT-PC", "Application Servers"), ("AUDIT-WS", "Workstations") })
         {
-            db.GroupAuditLogs.Add(new GroupAuditLog { ClientId = clientId, GroupId = groupId, Message = "entry-client" });
-            db.GroupAuditLogs.Add(new GroupAuditLog { GroupId = groupId, Message = "entry-group" });
-            db.GroupAuditLogs.Add(new GroupAuditLog { Message = "entry-other" });
-            return db.SaveChanges();
-        });
+            var reg = (await _app.PostJson("/api/client/register", new { MachineName = machine, IP = "1", GroupName = group, Version = "1" })).Body;
+            var poll = new { ClientId = reg.GetProperty("clientId").GetGuid(), ApiKey = reg.GetProperty("apiKey").GetString() };
+            Assert.Equal(200, (await _app.PostJson("/api/client/config", poll)).Status);
+        }
+        var clientId = _app.Db(db => db.Clients.Single(c => c.MachineName == "AUDIT-PC").Id);
         var client = _app.CreateClient();
         var all = await client.GetStringAsync("/AuditLogs");
-        Assert.Contains("entry-other", all);
-        var byGroup = await client.GetStringAsync($"/AuditLogs?GroupId={groupId}");
-        Assert.Contains("entry-group", byGroup);
-        Assert.DoesNotContain("entry-other", byGroup);
+        Assert.Matches("Sent to AUDIT-PC: (eventLogs|auditPolicies) v1, (eventLogs|auditPolicies) v1<", all);
+        Assert.Contains("Sent to AUDIT-WS: ", all);
+        var byGroup = await client.GetStringAsync($"/AuditLogs?GroupId={GroupId("Application Servers")}");
+        Assert.Contains("Sent to AUDIT-PC: ", byGroup);
+        Assert.DoesNotContain("Sent to AUDIT-WS: ", byGroup);
         var byClient = await client.GetStringAsync($"/AuditLogs?ClientId={clientId}");
-        Assert.Contains("entry-client", byClient);
-        Assert.DoesNotContain("entry-group", byClient);
+        Assert.Contains("Sent to AUDIT-PC: ", byClient);
+        Assert.DoesNotContain("Sent to AUDIT-WS: ", byClient);
     }
 }

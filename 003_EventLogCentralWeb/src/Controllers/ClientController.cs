@@ -291,6 +291,13 @@ public class ClientController : ControllerBase
             updates.Count,
             client.MachineName);
 
+        // What was delivered goes to the audit log, saved together with LastPolicyUpdateUtc.
+        _db.GroupAuditLogs.Add(new GroupAuditLog
+        {
+            ClientId = client.Id,
+            GroupId = client.GroupId,
+            Message = $"Sent to {client.MachineName}: " + string.Join(", ", updates.Select(u => $"{u.Key} v{u.Value.Version}"))
+        });
         client.LastPolicyUpdateUtc = DateTime.UtcNow;
         await _db.SaveChangesAsync();
 

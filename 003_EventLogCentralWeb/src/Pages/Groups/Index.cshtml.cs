@@ -167,6 +167,8 @@ public partial class IndexModel : PageModel
             return RedirectToPage();
         }
 
+        // Loaded so that deleting the group clears their GroupId; the entries stay.
+        await _db.GroupAuditLogs.Where(l => l.GroupId == groupId).LoadAsync();
         _db.Groups.Remove(group);
         await _db.SaveChangesAsync();
 
