@@ -60,7 +60,10 @@ public class AgentApiTests : IClassFixture<WebApp>
 
         var again = await Register("REG-1", "Workstations", "10.0.0.2");
         Assert.Equal(first.GetProperty("clientId").GetGuid(), again.GetProperty("clientId").GetGuid());
-        Assert.Equal(first.GetProperty("apiKey").GetString(), again.GetProperty("apiKey").GetString());
+        // Registering again hands out a new key, never the one held so far, which is refused from then on.
+        Assert.NotEqual(first.GetProperty("apiKey").GetString(), again.GetProperty("apiKey").GetString());
+        Assert.Equal(401, (await _app.PostJson("/api/client/heartbeat", new { ClientId = again.GetProperty("clientId").GetGuid(), ApiKey = first.GetProperty("apiKey").GetString() })).Status);
+        Assert.Equal(200, (await _app.PostJson("/api/client/heartbeat", new { ClientId = again.GetProperty("clientId").GetGuid(), ApiKey = again.GetProperty("apiKey").GetString() })).Status);
         var stored = _app.Db(db => db.Clients.Single(c => c.MachineName == "REG-1"));
         Assert.Equal(("10.0.0.2", GroupId("Workstations")), (stored.IP, stored.GroupId));
 
@@ -97,7 +100,7 @@ public class AgentApiTests : IClassFixture<WebApp>
         Assert.Equal(204, (await _app.PostJson("/api/client/config", new { ClientId = id, ApiKey = key, GroupId = groupId, Hashes = hashes })).Status);
         Assert.Equal(1, _app.Db(db => db.GroupAuditLogs.Count(l => l.ClientId == id)));
 
-        await Register("CFG-1", "Application Servers");
+        key = (await Register("CFG-1", "Application Servers")).GetProperty("apiKey").GetString();
         (status, body) = await _app.PostJson("/api/client/config", new { ClientId = id, ApiKey = key, GroupId = groupId, Hashes = hashes });
         Assert.Equal(200, status);
         Assert.Equal(GroupId("Application Servers"), body.GetProperty("groupId").GetGuid());

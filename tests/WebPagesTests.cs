@@ -70,6 +70,7 @@ public class WebPagesTests : IClassFixture<WebApp>
         await Submit(client, $"/Groups/EventLogs?handler=AddLog&groupId={id}", new() { ["NewLogName"] = "" }, url);
         Assert.Contains("System</td>", await Submit(client, $"/Groups/EventLogs?handler=AddLog&groupId={id}", new() { ["NewLogName"] = "System" }, url));
         Assert.Equal(2, _app.Db(db => db.GroupEventLogConfigs.Count(c => c.GroupId == id)));
+        Assert.Contains("\"Name\":\"System\"", Payload(id, "eventLogs"));
 
         var logId = _app.Db(db => db.GroupEventLogConfigs.Single(c => c.GroupId == id && c.LogName == "System").Id);
         await Submit(client, $"/Groups/EventLogs?handler=Save&id={logId}", new()

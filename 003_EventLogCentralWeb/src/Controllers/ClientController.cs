@@ -118,6 +118,11 @@ public class ClientController : ControllerBase
 
             existingClient.LastSeen = DateTime.UtcNow;
 
+            // A registration proves no identity, so the key held so far is never handed out: each
+            // registration issues a new one, and the old key is refused from now on.
+            existingClient.ApiKey = Guid.NewGuid().ToString("N");
+            updated = true;
+
             if (updated)
             {
                 await _db.SaveChangesAsync();
@@ -271,11 +276,12 @@ public class ClientController : ControllerBase
                     groupChanged,
                     hashChanged);
 
+                using var document = System.Text.Json.JsonDocument.Parse(payload.JsonPayload);
                 updates[payload.Component] = new ComponentUpdate
                 {
                     Version = payload.Version,
                     Hash = payload.PayloadHash,
-                    Payload = System.Text.Json.JsonDocument.Parse(payload.JsonPayload).RootElement.Clone()
+                    Payload = document.RootElement.Clone()
                 };
             }
         }

@@ -77,6 +77,7 @@ namespace EventLogCentral.Web.Pages.Groups
                 });
 
                 await _db.SaveChangesAsync();
+                await _configBuilder.UpdateEventLogsAsync(groupId);
             }
 
             return RedirectToPage(new { groupId });

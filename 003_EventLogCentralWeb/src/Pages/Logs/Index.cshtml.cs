@@ -33,7 +33,7 @@ public class IndexModel : PageModel
         try
         {
             // Apparaitre TOUS les Windows Event Logs qui existent en realitat
-            var allLogs = new EventLogSession();
+            using var allLogs = new EventLogSession();
             // Names come from the event log service of the machine running this site, not from the
             // machines being collected, and are sorted ordinally by default comparer for the
             // picker.
