@@ -158,15 +158,21 @@ public class AgentLookupTests
         Assert.False(cache.TryGet("0x3", out _));
         Thread.Sleep(300);
         Assert.False(cache.TryGet("0x2", out _));
+
+        // The same logons seen again and again leave the key queue bounded.
+        for (var i = 0; i < 1000; i++)
+            cache.AddOrUpdate($"0x{i % 2}", "10.0.0.1", "WS1");
+        var queue = (ConcurrentQueue<string>)typeof(SecurityLogonContextCache).GetField("_lru", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(cache)!;
+        Assert.True(queue.Count <= 4, $"{queue.Count} queued keys");
     }
 
     [Fact]
-    public void PathMatcherIsACaseInsensitivePrefixTest()
+    public void PathMatcherTakesTheFolderAndWhatLiesBelowItIgnoringCase()
     {
         var matcher = new FileAuditPathMatcher(new[] { new FileAuditRule { Paths = new[] { @"C:\Data\" } } });
         Assert.True(matcher.Matches(@"c:\data\Reports\q1.xlsx"));
         Assert.True(matcher.Matches(@"C:\Data"));
-        Assert.True(matcher.Matches(@"C:\Database\x.txt"));
+        Assert.False(matcher.Matches(@"C:\Database\x.txt"));
         Assert.False(matcher.Matches(@"D:\Data\x.txt"));
         Assert.False(matcher.Matches(" "));
     }

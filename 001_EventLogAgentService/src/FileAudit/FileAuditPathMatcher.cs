@@ -15,7 +15,7 @@ namespace EventLogAgent.Service.FileAudit
         public FileAuditPathMatcher(
             IEnumerable<FileAuditRule> rules)
         {
-            // Trailing backslashes are stripped so that "C:\Data\" and "C:\Data" count as one
+            // Trailing separators are stripped so that "C:\Data\" and "C:\Data" count as one
             // entry.
             _paths = rules
                 .SelectMany(r => r.Paths)
@@ -33,11 +33,12 @@ namespace EventLogAgent.Service.FileAudit
 
             foreach (var path in _paths)
             {
-                // This is a plain prefix test, so "C:\Data" also matches "C:\Database\x.txt". The
-                // comparison ignores case.
+                // The path itself or anything below it, so "C:\Data" does not match
+                // "C:\Database\x.txt". The comparison ignores case.
                 if (normalized.StartsWith(
                         path,
-                        StringComparison.OrdinalIgnoreCase))
+                        StringComparison.OrdinalIgnoreCase)
+                    && (normalized.Length == path.Length || normalized[path.Length] is '\\' or '/'))
                 {
                     return true;
                 }
@@ -47,6 +48,6 @@ namespace EventLogAgent.Service.FileAudit
         }
 
         private static string Normalize(string path)
-            => path.TrimEnd('\\');
+            => path.TrimEnd('\\', '/');
     }
 }

@@ -13,7 +13,8 @@ namespace EventLogAgent.Service.EventLogAgent.Service.Security
 
         /// <summary>
         /// Holds keys in insertion order, one entry per AddOrUpdate, so a key can appear several
-        /// times and eviction is by first insertion, not by last use.
+        /// times and eviction is by first insertion, not by last use. Trim drops repeated and
+        /// removed keys once the queue grows past twice the cap.
         /// </summary>
         private readonly ConcurrentQueue<string> _lru = new();
 
@@ -93,6 +94,15 @@ namespace EventLogAgent.Service.EventLogAgent.Service.Security
                    _lru.TryDequeue(out var key))
             {
                 _sessions.TryRemove(key, out _);
+            }
+
+            if (_lru.Count > _maxSize * 2)
+            {
+                // The first entry of each live key keeps its place, so eviction order is unchanged.
+                var live = _lru.Where(_sessions.ContainsKey).Distinct().ToList();
+                _lru.Clear();
+                foreach (var key in live)
+                    _lru.Enqueue(key);
             }
         }
     }
