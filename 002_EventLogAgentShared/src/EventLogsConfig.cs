@@ -42,16 +42,19 @@ namespace EventLogAgent.Shared
         [JsonIgnore] public HashSet<int> IncludeEventIdSet { get; private set; }
 
         /// <summary>
-        /// Call after deserializing or editing the lists. A list later emptied keeps its old set,
-        /// because the set is only ever assigned, never cleared.
+        /// Call after deserializing or editing the lists. A list later emptied clears its set.
         /// </summary>
         public void BuildIndexes()
         {
             if (ExcludeEventIds is { Count: > 0 })
                 ExcludeEventIdSet = new HashSet<int>(ExcludeEventIds);
+            else
+                ExcludeEventIdSet = null;
 
             if (IncludeEventIds is { Count: > 0 })
                 IncludeEventIdSet = new HashSet<int>(IncludeEventIds);
+            else
+                IncludeEventIdSet = null;
         }
     }
 }
