@@ -1,5 +1,3 @@
-#nullable disable
-
 using EventLogCentral.Web.Data;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
