@@ -4,7 +4,7 @@ namespace EventLogAgent.Shared
 {
     public class ApiRegisterRequest
     {
-        public string MachineName { get; set; } = Environment.MachineName.ToString();
+        public string MachineName { get; set; } = Environment.MachineName;
         /// <summary>
         /// Evaluated once per instance, at construction, through a DNS lookup that can throw or
         /// block. Takes the first IPv4 address only, or "Unknown" when there is none.

@@ -27,7 +27,7 @@ public class AppDbContext : IdentityDbContext<ApplicationUser>
   public DbSet<EventLogField> EventLogFields { get; set; }
   public DbSet<Target> Targets => Set<Target>();
   public DbSet<AppSettings> AppSettings => Set<AppSettings>();
-  public DbSet<EventLogCentral.Web.Models.GroupConfigPayload> GroupConfigPayloads { get; set; }
+  public DbSet<GroupConfigPayload> GroupConfigPayloads { get; set; }
   public DbSet<ServerState> ServerState => Set<ServerState>();
 
   public DbSet<GroupFileAuditRule> GroupFileAuditRules { get; set; }
