@@ -144,7 +144,7 @@ namespace EventLogAgent.Shared
         /// </summary>
         public static string GetName(string sid)
         {
-            IntPtr CsidlSystemSid = IntPtr.Zero;
+            IntPtr pSid = IntPtr.Zero;
 
             int cbSystemName = 0;
             int cbReferencedDomainName = 0;
@@ -166,9 +166,9 @@ namespace EventLogAgent.Shared
                 }
 
 
-                // On success CsidlSystemSid points to native memory that the finally block
+                // On success pSid points to native memory that the finally block
                 // releases.
-                if (!ConvertStringSidToSid(sid, ref CsidlSystemSid))
+                if (!ConvertStringSidToSid(sid, ref pSid))
                 {
                     throw new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error());
                 }
@@ -177,7 +177,7 @@ namespace EventLogAgent.Shared
                 {
                     // Size probe with empty buffers. Failure with 122 is expected; any other
                     // failure throws and drops to the catch, which returns the SID.
-                    if (!LookupAccountSid(null, CsidlSystemSid, systemName, ref cbSystemName, referencedDomainName, ref cbReferencedDomainName, out peUse))
+                    if (!LookupAccountSid(null, pSid, systemName, ref cbSystemName, referencedDomainName, ref cbReferencedDomainName, out peUse))
                     {
                         int errorCode = Marshal.GetLastWin32Error();
 
@@ -193,7 +193,7 @@ namespace EventLogAgent.Shared
                     // capacities.
                     systemName = new StringBuilder(cbSystemName);
 
-                    if (!LookupAccountSid(null, CsidlSystemSid, systemName, ref cbSystemName, referencedDomainName, ref cbReferencedDomainName, out peUse))
+                    if (!LookupAccountSid(null, pSid, systemName, ref cbSystemName, referencedDomainName, ref cbReferencedDomainName, out peUse))
                     {
                         throw new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error());
                     }
@@ -213,9 +213,9 @@ namespace EventLogAgent.Shared
                 }
                 finally
                 {
-                    if (CsidlSystemSid != IntPtr.Zero)
+                    if (pSid != IntPtr.Zero)
                     {
-                        Marshal.FreeHGlobal(CsidlSystemSid);
+                        Marshal.FreeHGlobal(pSid);
                     }
                 }
             }
